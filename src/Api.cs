@@ -62,24 +62,24 @@ namespace UnitAgent
         }
 
         // ---- 取值辅助 ----
-        public static string GetString(Dictionary<string, object> d, string k)
+        public static string S(Dictionary<string, object> d, string k)
         {
             // A missing key or null value gives "", never null.
             return d != null && d.ContainsKey(k) && d[k] != null ? Convert.ToString(d[k]) : "";
         }
-        public static bool GetBool(Dictionary<string, object> d, string k)
+        public static bool B(Dictionary<string, object> d, string k)
         {
             // Accepts true/false, including as text, and numbers where nonzero is true. Anything
             // unconvertible gives false.
             try { return d != null && d.ContainsKey(k) && d[k] != null && Convert.ToBoolean(d[k]); } catch { return false; }
         }
-        public static int GetInt(Dictionary<string, object> d, string k)
+        public static int I(Dictionary<string, object> d, string k)
         {
             // Goes through double so 3.0 or "12" convert. Halves round to even, so 2.5 gives 2.
             // Out-of-range or non-numeric values give 0.
             try { return d != null && d.ContainsKey(k) && d[k] != null ? Convert.ToInt32(Convert.ToDouble(d[k], System.Globalization.CultureInfo.InvariantCulture)) : 0; } catch { return 0; }
         }
-        public static double GetDouble(Dictionary<string, object> d, string k)
+        public static double D(Dictionary<string, object> d, string k)
         {
             try { return d != null && d.ContainsKey(k) && d[k] != null ? Convert.ToDouble(d[k], System.Globalization.CultureInfo.InvariantCulture) : 0; } catch { return 0; }
         }
