@@ -71,7 +71,7 @@ namespace UnitAgent
         void BuildLogin()
         {
             pgLogin = new Panel { Dock = DockStyle.Fill, BackColor = Th.Bg };
-            Panel card = new Panel { BackColor = Th.Card, Size = new Size(400, 380), Location = new Point(0, 0) };
+            Panel card = new Panel { BackColor = Th.Card, Size = new Size(400, 420), Location = new Point(0, 0) };
             card.Paint += (s, e) =>
             {
                 e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
