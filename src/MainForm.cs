@@ -292,6 +292,7 @@ namespace UnitAgent
         {
             pgLogin.Visible = !main;
             pgMain.Visible = main;
+            AcceptButton = main ? null : btLogin;
             if (main)
             {
                 autoTimer.Start();
