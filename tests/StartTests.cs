@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Windows.Forms;
 using Xunit;
 
@@ -36,7 +34,7 @@ namespace UnitAgent.Tests
         {
             using (MainForm f = Ui.Open())
             {
-                Ui.Get<TextBox>(f, "txHost").Text = "127.0.0.1:" + FreePort();
+                Ui.Get<TextBox>(f, "txHost").Text = "127.0.0.1:" + Ui.FreePort();
                 Ui.Get<TextBox>(f, "txUser").Text = "agent1";
                 Ui.Call(f, "DoLogin");
                 Assert.Equal("请填写服务器地址、账号和密码", Ui.Get<Label>(f, "lbMsg").Text);
@@ -48,16 +46,6 @@ namespace UnitAgent.Tests
                 Assert.Equal(err, Ui.Get<Label>(f, "lbMsg").Text);
                 Assert.True(Ui.Get<Panel>(f, "pgLogin").Visible);
             }
-        }
-
-        /// <summary>A port on 127.0.0.1 where nothing listens.</summary>
-        internal static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
     }
 }
