@@ -7,7 +7,7 @@ namespace UnitAgent
     internal static class Th
     {
         /// <summary>
-        /// Surface tones step up from Background to Card to Card2, so nested panels stay
+        /// Surface tones step up from Bg to Card to Card2, so nested panels stay
         /// distinguishable on the dark base.
         /// </summary>
         public static readonly Color Bg = Color.FromArgb(13, 10, 10);
