@@ -68,7 +68,7 @@ namespace UnitAgent
             Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
             using (SolidBrush br = new SolidBrush(Th.Card)) using (GraphicsPath p = FlatBtn.Round(this.ClientRectangle, 12)) g.FillPath(br, p);
             using (Pen pen = new Pen(Th.Bd)) using (GraphicsPath p = FlatBtn.Round(this.ClientRectangle, 12)) g.DrawPath(pen, p);
-            using (SolidBrush br = new SolidBrush(NumColor)) g.DrawString(Num, new Font("Microsoft YaHei UI", 17, FontStyle.Bold), br, 14, 10);
+            using (SolidBrush br = new SolidBrush(NumColor)) using (Font f = new Font("Microsoft YaHei UI", 17, FontStyle.Bold)) g.DrawString(Num, f, br, 14, 10);
             using (SolidBrush br = new SolidBrush(Th.Tx3)) g.DrawString(Lab, Th.F, br, 15, 47);
         }
     }
