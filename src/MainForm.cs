@@ -413,6 +413,8 @@ namespace UnitAgent
             }
         }
 
+        ContextMenuStrip opMenu;
+
         void GridClick(object sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
@@ -424,6 +426,8 @@ namespace UnitAgent
             bool b = Api.I(c, "banned") == 1;
             bool bound = Api.S(c, "device") != "";
             ContextMenuStrip m = new ContextMenuStrip { BackColor = Th.Card2, ForeColor = Th.Tx, Font = Th.F };
+            if (opMenu != null) opMenu.Dispose();
+            opMenu = m;
             if (bound)
             {
                 var mi = new ToolStripMenuItem("解绑设备（该卡可换电脑登录）"); mi.ForeColor = Th.Tx;
@@ -483,6 +487,7 @@ namespace UnitAgent
             f.Controls.Add(ok); f.Controls.Add(no);
             f.AcceptButton = null;
             f.ShowDialog();
+            f.Dispose();
             return res;
         }
     }
