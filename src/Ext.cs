@@ -13,7 +13,7 @@ namespace UnitAgent
         /// </summary>
         public static void PlaceholderText2(TextBox tb, string hint)
         {
-            Label lb = new Label { Text = hint, ForeColor = Th.Tx3, BackColor = tb.BackColor, Font = tb.Font, AutoSize = true, Location = new Point(1, 1), Cursor = Cursors.IBeam };
+            Label lb = new Label { Text = hint, ForeColor = Theme.TextDim, BackColor = tb.BackColor, Font = tb.Font, AutoSize = true, Location = new Point(1, 1), Cursor = Cursors.IBeam };
             lb.Click += (s, e) => tb.Focus();
             EventHandler show = (s, e) => lb.Visible = tb.Text == "" && !tb.Focused;
             tb.TextChanged += show; tb.GotFocus += show; tb.LostFocus += show;

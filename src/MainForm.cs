@@ -33,9 +33,9 @@ namespace UnitAgent
             Text = "UNIT · 代理后台";
             ClientSize = new Size(1120, 720);
             StartPosition = FormStartPosition.CenterScreen;
-            BackColor = Th.Bg;
-            ForeColor = Th.Tx;
-            Font = Th.F;
+            BackColor = Theme.Background;
+            ForeColor = Theme.Text;
+            Font = Theme.BodyFont;
             MinimumSize = new Size(880, 560);
             DoubleBuffered = true;
             try { Icon = null; } catch { }
@@ -70,21 +70,21 @@ namespace UnitAgent
         // ===== 登录页 =====
         void BuildLogin()
         {
-            pgLogin = new Panel { Dock = DockStyle.Fill, BackColor = Th.Bg };
-            Panel card = new Panel { BackColor = Th.Card, Size = new Size(400, 420), Location = new Point(0, 0) };
+            pgLogin = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background };
+            Panel card = new Panel { BackColor = Theme.Card, Size = new Size(400, 420), Location = new Point(0, 0) };
             card.Paint += (s, e) =>
             {
                 e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                using (Pen p = new Pen(Th.Bd))
+                using (Pen p = new Pen(Theme.Border))
                 using (System.Drawing.Drawing2D.GraphicsPath gp = FlatBtn.Round(new Rectangle(0, 0, card.Width - 1, card.Height - 1), 16))
                     e.Graphics.DrawPath(p, gp);
-                using (SolidBrush b = new SolidBrush(Th.Ac)) e.Graphics.FillEllipse(b, 26, 30, 9, 9);
+                using (SolidBrush b = new SolidBrush(Theme.Accent)) e.Graphics.FillEllipse(b, 26, 30, 9, 9);
             };
             card.Resize += (s, e) => card.Location = new Point((pgLogin.ClientSize.Width - card.Width) / 2, (pgLogin.ClientSize.Height - card.Height) / 2 - 20);
             pgLogin.Resize += (s, e) => card.Location = new Point((pgLogin.ClientSize.Width - card.Width) / 2, (pgLogin.ClientSize.Height - card.Height) / 2 - 20);
 
-            card.Controls.Add(new Label { Text = "UNIT · 代理后台", Font = Th.FT, ForeColor = Th.Tx, AutoSize = true, Location = new Point(44, 22) });
-            card.Controls.Add(new Label { Text = "代理商登录", ForeColor = Th.Tx3, AutoSize = true, Location = new Point(46, 56) });
+            card.Controls.Add(new Label { Text = "UNIT · 代理后台", Font = Theme.TitleFont, ForeColor = Theme.Text, AutoSize = true, Location = new Point(44, 22) });
+            card.Controls.Add(new Label { Text = "代理商登录", ForeColor = Theme.TextDim, AutoSize = true, Location = new Point(46, 56) });
 
             int y = 92;
             card.Controls.Add(Lbl("服务器地址", 46, y)); txHost = Inp(46, y + 22, 308); card.Controls.Add(txHost); y += 74;
@@ -92,10 +92,10 @@ namespace UnitAgent
             card.Controls.Add(Lbl("登录密码", 46, y)); txPwd = Inp(46, y + 22, 308); txPwd.UseSystemPasswordChar = true; card.Controls.Add(txPwd);
             txPwd.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) DoLogin(); };
 
-            ckRemember = new CheckBox { Text = "记住密码", ForeColor = Th.Tx2, Location = new Point(46, y + 58), AutoSize = true, FlatStyle = FlatStyle.Flat };
+            ckRemember = new CheckBox { Text = "记住密码", ForeColor = Theme.TextMuted, Location = new Point(46, y + 58), AutoSize = true, FlatStyle = FlatStyle.Flat };
             card.Controls.Add(ckRemember);
 
-            btLogin = new FlatBtn { Text = "登 录", Size = new Size(308, 40), Location = new Point(46, y + 86), Fill = Th.Ac, FillHover = Th.Ac2, Line = Th.Ac, TextCol = Color.White, Font = Th.FB };
+            btLogin = new FlatBtn { Text = "登 录", Size = new Size(308, 40), Location = new Point(46, y + 86), Fill = Theme.Accent, FillHover = Theme.AccentAlt, Line = Theme.Accent, TextCol = Color.White, Font = Theme.BoldFont };
             btLogin.Click += (s, e) => DoLogin();
             card.Controls.Add(btLogin);
             AcceptButton = btLogin;
@@ -109,11 +109,11 @@ namespace UnitAgent
 
         static Label Lbl(string t, int x, int y)
         {
-            return new Label { Text = t, ForeColor = Th.Tx2, AutoSize = true, Location = new Point(x, y) };
+            return new Label { Text = t, ForeColor = Theme.TextMuted, AutoSize = true, Location = new Point(x, y) };
         }
         static TextBox Inp(int x, int y, int w)
         {
-            return new TextBox { Location = new Point(x, y), Width = w, BackColor = Color.FromArgb(18, 14, 14), ForeColor = Th.Tx, BorderStyle = BorderStyle.FixedSingle, Font = Th.F };
+            return new TextBox { Location = new Point(x, y), Width = w, BackColor = Color.FromArgb(18, 14, 14), ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle, Font = Theme.BodyFont };
         }
 
         // ===== 主页 =====
@@ -122,19 +122,19 @@ namespace UnitAgent
 
         void BuildMain()
         {
-            pgMain = new Panel { Dock = DockStyle.Fill, BackColor = Th.Bg, Visible = false };
+            pgMain = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background, Visible = false };
 
             // 顶部栏
-            Panel head = new Panel { Dock = DockStyle.Top, Height = 62, BackColor = Th.Card };
+            Panel head = new Panel { Dock = DockStyle.Top, Height = 62, BackColor = Theme.Card };
             head.Paint += (s, e) =>
             {
-                using (SolidBrush b = new SolidBrush(Th.Ac)) e.Graphics.FillEllipse(b, 22, 26, 9, 9);
-                using (Pen p = new Pen(Th.Bd)) e.Graphics.DrawLine(p, 0, head.Height - 1, head.Width, head.Height - 1);
+                using (SolidBrush b = new SolidBrush(Theme.Accent)) e.Graphics.FillEllipse(b, 22, 26, 9, 9);
+                using (Pen p = new Pen(Theme.Border)) e.Graphics.DrawLine(p, 0, head.Height - 1, head.Width, head.Height - 1);
             };
-            head.Controls.Add(new Label { Text = "UNIT · 代理后台", Font = Th.FB, ForeColor = Th.Tx, AutoSize = true, Location = new Point(40, 20) });
-            lbWho = new Label { Text = "代理", ForeColor = Th.Ok, AutoSize = true, Location = new Point(230, 23) };
+            head.Controls.Add(new Label { Text = "UNIT · 代理后台", Font = Theme.BoldFont, ForeColor = Theme.Text, AutoSize = true, Location = new Point(40, 20) });
+            lbWho = new Label { Text = "代理", ForeColor = Theme.Success, AutoSize = true, Location = new Point(230, 23) };
             head.Controls.Add(lbWho);
-            FlatBtn btOut = new FlatBtn { Text = "退出登录", Size = new Size(92, 32), Fill = Th.Card2 };
+            FlatBtn btOut = new FlatBtn { Text = "退出登录", Size = new Size(92, 32), Fill = Theme.Card2 };
             btOut.Click += (s, e) => { api.Token = null; ShowPage(false); };
             head.Controls.Add(btOut);
             head.Resize += (s, e) => btOut.Location = new Point(head.Width - 108, 15);
@@ -142,12 +142,12 @@ namespace UnitAgent
             pgMain.Controls.Add(head);
 
             // 统计条
-            Panel statPanel = new Panel { Dock = DockStyle.Top, Height = 90, BackColor = Th.Bg, Padding = new Padding(16, 10, 16, 0) };
-            cTotal = new StatCard { Lab = "我的卡密", NumColor = Th.Ac };
-            cActive = new StatCard { Lab = "正常", NumColor = Th.Ok };
-            cBound = new StatCard { Lab = "已绑定设备", NumColor = Th.Tx };
-            cBanned = new StatCard { Lab = "已封禁", NumColor = Th.Wn };
-            cToday = new StatCard { Lab = "今日激活", NumColor = Th.Tx };
+            Panel statPanel = new Panel { Dock = DockStyle.Top, Height = 90, BackColor = Theme.Background, Padding = new Padding(16, 10, 16, 0) };
+            cTotal = new StatCard { Lab = "我的卡密", NumColor = Theme.Accent };
+            cActive = new StatCard { Lab = "正常", NumColor = Theme.Success };
+            cBound = new StatCard { Lab = "已绑定设备", NumColor = Theme.Text };
+            cBanned = new StatCard { Lab = "已封禁", NumColor = Theme.Warning };
+            cToday = new StatCard { Lab = "今日激活", NumColor = Theme.Text };
             StatCard[] cards = new[] { cTotal, cActive, cBound, cBanned, cToday };
             foreach (var c in cards) statPanel.Controls.Add(c);
             // 布局：用固定 16px margin，剩余空间均分
@@ -166,7 +166,7 @@ namespace UnitAgent
             pgMain.Controls.Add(statPanel);
 
             // 工具条
-            Panel bar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = Th.Bg, Padding = new Padding(16, 8, 16, 8) };
+            Panel bar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = Theme.Background, Padding = new Padding(16, 8, 16, 8) };
             txSearch = Inp(16, 12, 260);
             Ext.PlaceholderText2(txSearch, "搜索卡密 / 设备 / 备注…");
             txSearch.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) LoadCards(); };
@@ -175,14 +175,14 @@ namespace UnitAgent
             btQ.Click += (s, e) => LoadCards(); bar.Controls.Add(btQ);
             FlatBtn btR = new FlatBtn { Text = "刷新", Size = new Size(72, 32), Location = new Point(366, 11) };
             btR.Click += (s, e) => LoadAll(true); bar.Controls.Add(btR);
-            lbStatus = new Label { ForeColor = Th.Tx3, AutoSize = true, Location = new Point(452, 18) };
+            lbStatus = new Label { ForeColor = Theme.TextDim, AutoSize = true, Location = new Point(452, 18) };
             bar.Controls.Add(lbStatus);
             pgMain.Controls.Add(bar);
 
             // 卡密列表
             grid = new DataGridView();
             grid.Dock = DockStyle.Fill;
-            grid.BackgroundColor = Th.Card;
+            grid.BackgroundColor = Theme.Card;
             grid.BorderStyle = BorderStyle.None;
             grid.GridColor = Color.FromArgb(38, 28, 28);
             grid.AllowUserToAddRows = false;
@@ -196,15 +196,15 @@ namespace UnitAgent
             grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
             grid.ColumnHeadersHeight = 36;
             grid.EnableHeadersVisualStyles = false;
-            grid.Font = Th.F;
+            grid.Font = Theme.BodyFont;
             grid.ColumnHeadersDefaultCellStyle.BackColor = Color.FromArgb(30, 23, 23);
-            grid.ColumnHeadersDefaultCellStyle.ForeColor = Th.Tx3;
+            grid.ColumnHeadersDefaultCellStyle.ForeColor = Theme.TextDim;
             grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = Color.FromArgb(30, 23, 23);
             grid.ColumnHeadersDefaultCellStyle.Font = new Font("Microsoft YaHei UI", 8.5f);
-            grid.DefaultCellStyle.BackColor = Th.Card;
-            grid.DefaultCellStyle.ForeColor = Th.Tx;
+            grid.DefaultCellStyle.BackColor = Theme.Card;
+            grid.DefaultCellStyle.ForeColor = Theme.Text;
             grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(52, 30, 30);
-            grid.DefaultCellStyle.SelectionForeColor = Th.Tx;
+            grid.DefaultCellStyle.SelectionForeColor = Theme.Text;
             grid.DefaultCellStyle.Padding = new Padding(6, 0, 0, 0);
             grid.RowTemplate.Height = 34;
             grid.CellFormatting += GridFormat;
@@ -221,13 +221,13 @@ namespace UnitAgent
                 Name = "op", HeaderText = "操作", UseColumnTextForButtonValue = false,
                 FlatStyle = FlatStyle.Flat, Width = 190
             };
-            bc.DefaultCellStyle.BackColor = Th.Card2;
-            bc.DefaultCellStyle.ForeColor = Th.Tx;
+            bc.DefaultCellStyle.BackColor = Theme.Card2;
+            bc.DefaultCellStyle.ForeColor = Theme.Text;
             bc.DefaultCellStyle.SelectionBackColor = Color.FromArgb(52, 30, 30);
             grid.Columns.Add(bc);
 
             // 用 Panel 包装 grid 加 padding
-            Panel gp = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 0, 16, 16), BackColor = Th.Bg };
+            Panel gp = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 0, 16, 16), BackColor = Theme.Background };
             gp.Controls.Add(grid);
 
             // 保存引用用于统计卡布局
@@ -243,7 +243,7 @@ namespace UnitAgent
                 Dock = DockStyle.Fill,
                 ColumnCount = 1,
                 RowCount = 4,
-                BackColor = Th.Bg,
+                BackColor = Theme.Background,
                 Margin = new Padding(0),
                 Padding = new Padding(0),
             };
@@ -311,7 +311,7 @@ namespace UnitAgent
             if (host == "" || user == "" || pwd == "") { lbMsg.Text = "请填写服务器地址、账号和密码"; return; }
             if (!host.StartsWith("http")) host = "http://" + host;
             btLogin.Enabled = false;
-            lbMsg.ForeColor = Th.Tx2;
+            lbMsg.ForeColor = Theme.TextMuted;
             lbMsg.Text = "正在登录…";
             Application.DoEvents();
             api.Base = host;
@@ -387,11 +387,11 @@ namespace UnitAgent
                     OpText(dev != "", b)
                 });
                 grid.Rows[i].Tag = c;
-                grid.Rows[i].Cells["card"].Style.Font = Th.FM;
+                grid.Rows[i].Cells["card"].Style.Font = Theme.MonoFont;
                 if (b) grid.Rows[i].Cells["state"].Style.ForeColor = Color.FromArgb(255, 123, 123);
-                else if (left > 0) grid.Rows[i].Cells["state"].Style.ForeColor = Th.Ok;
-                else grid.Rows[i].Cells["state"].Style.ForeColor = Th.Tx3;
-                if (dev == "") grid.Rows[i].Cells["device"].Style.ForeColor = Th.Tx3;
+                else if (left > 0) grid.Rows[i].Cells["state"].Style.ForeColor = Theme.Success;
+                else grid.Rows[i].Cells["state"].Style.ForeColor = Theme.TextDim;
+                if (dev == "") grid.Rows[i].Cells["device"].Style.ForeColor = Theme.TextDim;
             }
         }
 
@@ -408,8 +408,8 @@ namespace UnitAgent
         {
             if (e.ColumnIndex >= 0 && grid.Columns[e.ColumnIndex].Name == "op")
             {
-                e.CellStyle.ForeColor = Th.Tx;
-                e.CellStyle.SelectionForeColor = Th.Tx;
+                e.CellStyle.ForeColor = Theme.Text;
+                e.CellStyle.SelectionForeColor = Theme.Text;
             }
         }
 
@@ -425,17 +425,17 @@ namespace UnitAgent
             string card = Api.S(c, "card");
             bool b = Api.I(c, "banned") == 1;
             bool bound = Api.S(c, "device") != "";
-            ContextMenuStrip m = new ContextMenuStrip { BackColor = Th.Card2, ForeColor = Th.Tx, Font = Th.F };
+            ContextMenuStrip m = new ContextMenuStrip { BackColor = Theme.Card2, ForeColor = Theme.Text, Font = Theme.BodyFont };
             if (opMenu != null) opMenu.Dispose();
             opMenu = m;
             if (bound)
             {
-                var mi = new ToolStripMenuItem("解绑设备（该卡可换电脑登录）"); mi.ForeColor = Th.Tx;
+                var mi = new ToolStripMenuItem("解绑设备（该卡可换电脑登录）"); mi.ForeColor = Theme.Text;
                 mi.Click += (s, a) => DoAct("unbind", card, null); m.Items.Add(mi);
             }
             if (b)
             {
-                var mi = new ToolStripMenuItem("解封卡密"); mi.ForeColor = Th.Ok;
+                var mi = new ToolStripMenuItem("解封卡密"); mi.ForeColor = Theme.Success;
                 mi.Click += (s, a) => DoAct("unban", card, null); m.Items.Add(mi);
             }
             else
@@ -473,14 +473,14 @@ namespace UnitAgent
             Form f = new Form
             {
                 Text = title, ClientSize = new Size(360, 130), StartPosition = FormStartPosition.CenterParent,
-                BackColor = Th.Card, ForeColor = Th.Tx, FormBorderStyle = FormBorderStyle.FixedDialog,
-                MaximizeBox = false, MinimizeBox = false, Font = Th.F
+                BackColor = Theme.Card, ForeColor = Theme.Text, FormBorderStyle = FormBorderStyle.FixedDialog,
+                MaximizeBox = false, MinimizeBox = false, Font = Theme.BodyFont
             };
-            f.Controls.Add(new Label { Text = hint, ForeColor = Th.Tx3, AutoSize = true, Location = new Point(20, 14) });
-            TextBox t = new TextBox { Location = new Point(20, 40), Width = 320, Text = def, BackColor = Color.FromArgb(18, 14, 14), ForeColor = Th.Tx, BorderStyle = BorderStyle.FixedSingle };
+            f.Controls.Add(new Label { Text = hint, ForeColor = Theme.TextDim, AutoSize = true, Location = new Point(20, 14) });
+            TextBox t = new TextBox { Location = new Point(20, 40), Width = 320, Text = def, BackColor = Color.FromArgb(18, 14, 14), ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
             f.Controls.Add(t);
             string res = null;
-            FlatBtn ok = new FlatBtn { Text = "确定", Size = new Size(80, 32), Location = new Point(172, 82), Fill = Th.Ac, Line = Th.Ac, TextCol = Color.White };
+            FlatBtn ok = new FlatBtn { Text = "确定", Size = new Size(80, 32), Location = new Point(172, 82), Fill = Theme.Accent, Line = Theme.Accent, TextCol = Color.White };
             ok.Click += (s, e) => { res = t.Text; f.Close(); };
             FlatBtn no = new FlatBtn { Text = "取消", Size = new Size(80, 32), Location = new Point(260, 82) };
             no.Click += (s, e) => { f.Close(); };

@@ -8,10 +8,10 @@ namespace UnitAgent
     /// <summary>圆角扁平按钮。</summary>
     internal class FlatBtn : Button
     {
-        public Color Fill = Th.Card2;
+        public Color Fill = Theme.Card2;
         public Color FillHover = Color.FromArgb(44, 34, 34);
-        public Color Line = Th.Bd;
-        public Color TextCol = Th.Tx;
+        public Color Line = Theme.Border;
+        public Color TextCol = Theme.Text;
         /// <summary>
         /// Set only by mouse enter and leave. Invalidate forces a repaint to show the change.
         /// </summary>
@@ -21,8 +21,8 @@ namespace UnitAgent
             // With UserPaint and double buffering, OnPaint draws the whole button without flicker.
             this.SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             this.FlatStyle = FlatStyle.Flat; this.FlatAppearance.BorderSize = 0;
-            this.Font = Th.F; this.Height = 32; this.Cursor = Cursors.Hand;
-            this.BackColor = Th.Card; this.ForeColor = Th.Tx;
+            this.Font = Theme.BodyFont; this.Height = 32; this.Cursor = Cursors.Hand;
+            this.BackColor = Theme.Card; this.ForeColor = Theme.Text;
         }
         protected override void OnMouseEnter(EventArgs e) { hov = true; this.Invalidate(); base.OnMouseEnter(e); }
         protected override void OnMouseLeave(EventArgs e) { hov = false; this.Invalidate(); base.OnMouseLeave(e); }
@@ -31,12 +31,12 @@ namespace UnitAgent
             Graphics g = pe.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             // Disabled buttons ignore hover, using the Card fill and dim text.
-            Color f = this.Enabled ? (hov ? FillHover : Fill) : Th.Card;
+            Color f = this.Enabled ? (hov ? FillHover : Fill) : Theme.Card;
             using (SolidBrush br = new SolidBrush(f))
             using (GraphicsPath p = Round(this.ClientRectangle, 9)) g.FillPath(br, p);
             using (Pen pen = new Pen(Line))
             using (GraphicsPath p = Round(this.ClientRectangle, 9)) g.DrawPath(pen, p);
-            TextRenderer.DrawText(g, this.Text, this.Font, this.ClientRectangle, this.Enabled ? TextCol : Th.Tx3, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(g, this.Text, this.Font, this.ClientRectangle, this.Enabled ? TextCol : Theme.TextDim, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
         /// <summary>
         /// The caller disposes the path. The -1 keeps the right and bottom arcs inside the
@@ -56,20 +56,20 @@ namespace UnitAgent
     internal class StatCard : Panel
     {
         public string Num = "0", Lab = "";
-        public Color NumColor = Th.Ac;
+        public Color NumColor = Theme.Accent;
         public StatCard()
         {
             this.SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             // A height of 74 fits the number drawn at y 10 and the label at y 47.
-            this.BackColor = Th.Card; this.Height = 74;
+            this.BackColor = Theme.Card; this.Height = 74;
         }
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (SolidBrush br = new SolidBrush(Th.Card)) using (GraphicsPath p = FlatBtn.Round(this.ClientRectangle, 12)) g.FillPath(br, p);
-            using (Pen pen = new Pen(Th.Bd)) using (GraphicsPath p = FlatBtn.Round(this.ClientRectangle, 12)) g.DrawPath(pen, p);
+            using (SolidBrush br = new SolidBrush(Theme.Card)) using (GraphicsPath p = FlatBtn.Round(this.ClientRectangle, 12)) g.FillPath(br, p);
+            using (Pen pen = new Pen(Theme.Border)) using (GraphicsPath p = FlatBtn.Round(this.ClientRectangle, 12)) g.DrawPath(pen, p);
             using (SolidBrush br = new SolidBrush(NumColor)) using (Font f = new Font("Microsoft YaHei UI", 17, FontStyle.Bold)) g.DrawString(Num, f, br, 14, 10);
-            using (SolidBrush br = new SolidBrush(Th.Tx3)) g.DrawString(Lab, Th.F, br, 15, 47);
+            using (SolidBrush br = new SolidBrush(Theme.TextDim)) g.DrawString(Lab, Theme.BodyFont, br, 15, 47);
         }
     }
 }
