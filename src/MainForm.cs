@@ -143,11 +143,11 @@ namespace UnitAgent
 
             // 统计条
             Panel statPanel = new Panel { Dock = DockStyle.Top, Height = 90, BackColor = Theme.Background, Padding = new Padding(16, 10, 16, 0) };
-            cTotal = new StatCard { Lab = "我的卡密", NumColor = Theme.Accent };
-            cActive = new StatCard { Lab = "正常", NumColor = Theme.Success };
-            cBound = new StatCard { Lab = "已绑定设备", NumColor = Theme.Text };
-            cBanned = new StatCard { Lab = "已封禁", NumColor = Theme.Warning };
-            cToday = new StatCard { Lab = "今日激活", NumColor = Theme.Text };
+            cTotal = new StatCard { Label = "我的卡密", NumColor = Theme.Accent };
+            cActive = new StatCard { Label = "正常", NumColor = Theme.Success };
+            cBound = new StatCard { Label = "已绑定设备", NumColor = Theme.Text };
+            cBanned = new StatCard { Label = "已封禁", NumColor = Theme.Warning };
+            cToday = new StatCard { Label = "今日激活", NumColor = Theme.Text };
             StatCard[] cards = new[] { cTotal, cActive, cBound, cBanned, cToday };
             foreach (var c in cards) statPanel.Controls.Add(c);
             // 布局：用固定 16px margin，剩余空间均分

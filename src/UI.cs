@@ -55,7 +55,7 @@ namespace UnitAgent
     /// <summary>统计卡片。</summary>
     internal class StatCard : Panel
     {
-        public string Num = "0", Lab = "";
+        public string Num = "0", Label = "";
         public Color NumColor = Theme.Accent;
         public StatCard()
         {
@@ -69,7 +69,7 @@ namespace UnitAgent
             using (SolidBrush br = new SolidBrush(Theme.Card)) using (GraphicsPath p = FlatBtn.Round(this.ClientRectangle, 12)) g.FillPath(br, p);
             using (Pen pen = new Pen(Theme.Border)) using (GraphicsPath p = FlatBtn.Round(this.ClientRectangle, 12)) g.DrawPath(pen, p);
             using (SolidBrush br = new SolidBrush(NumColor)) using (Font f = new Font("Microsoft YaHei UI", 17, FontStyle.Bold)) g.DrawString(Num, f, br, 14, 10);
-            using (SolidBrush br = new SolidBrush(Theme.TextDim)) g.DrawString(Lab, Theme.BodyFont, br, 15, 47);
+            using (SolidBrush br = new SolidBrush(Theme.TextDim)) g.DrawString(Label, Theme.BodyFont, br, 15, 47);
         }
     }
 }
