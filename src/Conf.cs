@@ -15,14 +15,13 @@ namespace UnitAgent
         {
             get
             {
-                string dir = Path2();
-                return System.IO.Path.Combine(dir, "unit_agent.ini");
+                return System.IO.Path.Combine(Folder(), "unit_agent.ini");
             }
         }
         /// <summary>
         /// Falls back to the working directory if the AppData folder can't be created.
         /// </summary>
-        static string Path2()
+        static string Folder()
         {
             try
             {
