@@ -11,7 +11,7 @@ namespace UnitAgent
         /// Shows the hint in a label over the box while it is empty and unfocused. The hint is never
         /// put into Text, and it shows where no cue banner does (Mono).
         /// </summary>
-        public static void PlaceholderText2(TextBox tb, string hint)
+        public static void SetPlaceholder(TextBox tb, string hint)
         {
             Label lb = new Label { Text = hint, ForeColor = Theme.TextDim, BackColor = tb.BackColor, Font = tb.Font, AutoSize = true, Location = new Point(1, 1), Cursor = Cursors.IBeam };
             lb.Click += (s, e) => tb.Focus();

@@ -168,7 +168,7 @@ namespace UnitAgent
             // 工具条
             Panel bar = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = Theme.Background, Padding = new Padding(16, 8, 16, 8) };
             txSearch = Inp(16, 12, 260);
-            Ext.PlaceholderText2(txSearch, "搜索卡密 / 设备 / 备注…");
+            Ext.SetPlaceholder(txSearch, "搜索卡密 / 设备 / 备注…");
             txSearch.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) LoadCards(); };
             bar.Controls.Add(txSearch);
             FlatBtn btQ = new FlatBtn { Text = "搜索", Size = new Size(72, 32), Location = new Point(288, 11) };
