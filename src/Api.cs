@@ -39,7 +39,7 @@ namespace UnitAgent
                 byte[] body = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(data));
                 req.ContentLength = body.Length;
                 using (System.IO.Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
-                using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+                using (WebResponse resp = req.GetResponse())
                 using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream(), Encoding.UTF8))
                     return JsonSerializer.Deserialize<Dictionary<string, object>>(sr.ReadToEnd());
             }

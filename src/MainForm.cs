@@ -47,8 +47,7 @@ namespace UnitAgent
             autoTimer.Interval = 60000;
             autoTimer.Tick += (s, e) => { if (pgMain.Visible) LoadAll(false); };
 
-            string host = Conf.Get("host", DEF_HOST);
-            txHost.Text = host;
+            txHost.Text = Conf.Get("host", DEF_HOST);
             txUser.Text = Conf.Get("user", "");
             string pwd = Conf.Get("pwd", "");
             if (pwd != "") { txPwd.Text = pwd; ckRemember.Checked = true; }
